@@ -213,11 +213,12 @@ namespace QueryBuilder
         private void _Criteria_Field_LostFocus(object sender, EventArgs e)
         {
             // Focus moving between the editors keeps them open. ContainsFocus also counts focus
-            // held by a child control of the numeric and date editors.
-            if (_fieldNameComboBox.Focused ||
-                _operatorComboBox.Focused ||
-                _valueComboBox.Focused ||
-                _textBox.Focused ||
+            // held by a child control of the numeric and date editors, and under Mono it already
+            // answers for the control taking the focus, which Focused does not yet.
+            if (_fieldNameComboBox.ContainsFocus ||
+                _operatorComboBox.ContainsFocus ||
+                _valueComboBox.ContainsFocus ||
+                _textBox.ContainsFocus ||
                 _numericUpDown.ContainsFocus ||
                 _dateTimePicker.ContainsFocus ||
                 _multiSelectionListBox.ContainsFocus)
@@ -1038,6 +1039,21 @@ namespace QueryBuilder
             base.OnKeyDown(e);
         }
 
+        // Mono hands arrow keys to the container, which moves the focus whatever the modifier,
+        // unless the control takes them as input keys.
+        protected override bool IsInputKey(Keys keyData)
+        {
+            switch (keyData)
+            {
+                case Keys.Alt | Keys.Up:
+                case Keys.Alt | Keys.Down:
+                case Keys.Alt | Keys.Left:
+                case Keys.Alt | Keys.Right:
+                    return true;
+            }
+            return base.IsInputKey(keyData);
+        }
+
         protected override void OnResize(EventArgs e)
         {
             base.OnResize(e);
@@ -1066,7 +1082,17 @@ namespace QueryBuilder
             {
                 CompositeCriteriaSpec spec =
                     (CompositeCriteriaSpec)_fieldNameComboBox.Items[0]; // and
+                int selectedIndex = SelectedIndex;
                 Items.Insert(0, Node.CreateAndNode(spec, 0));
+                // Mono's list keeps the selected index rather than the selected row on an insert,
+                // so the row is selected again where it moved to.
+                if (selectedIndex > -1 && SelectedIndex == selectedIndex)
+                {
+                    bool ignoreEvents = _ignoreEvents;
+                    _ignoreEvents = true;
+                    SelectedIndex = selectedIndex + 1;
+                    _ignoreEvents = ignoreEvents;
+                }
 
                 firstNode.Depth = 1;
                 if (firstNode.IsNotNode())
@@ -1254,11 +1280,13 @@ namespace QueryBuilder
                 int depth = getLastNodeDepth();
                 CriteriaSpec spec = (CriteriaSpec)_fieldNameComboBox.Items[4];
                 // Inserting at the placeholder's index pushes the placeholder down by one, and the
-                // new row is then taken as sitting one above the selection. The new row starts
+                // new row takes the placeholder's old index, kept before the insert since Mono's
+                // list keeps the selected index rather than the selected row. The new row starts
                 // with the field combo's item 4, the first entry after the And, Or, Not and
                 // separator entries.
-                Items.Insert(this.SelectedIndex, new Node(spec, depth));
-                ShowFieldComboBox(this.SelectedIndex - 1);
+                int placeholderIndex = this.SelectedIndex;
+                Items.Insert(placeholderIndex, new Node(spec, depth));
+                ShowFieldComboBox(placeholderIndex);
                 ShowHideOperatorComboBox();
                 _fieldNameComboBox.Focus();
                 _queryBuilder.Dirty = true;
