@@ -82,10 +82,10 @@ namespace QueryBuilder
             // succeeds.
             classes.DeleteSubKey("Control", false);
 
-            // The key returned here is discarded, so the next delete runs against the class key
-            // and not against InprocServer32.
-            classes.OpenSubKey("InprocServer32", true);
-            classes.DeleteSubKey("CodeBase", false);
+            // CodeBase is a value of InprocServer32, so it is removed there.
+            Microsoft.Win32.RegistryKey inprocServer32 = classes.OpenSubKey("InprocServer32", true);
+            inprocServer32.DeleteValue("CodeBase", false);
+            inprocServer32.Close();
             classes.Close();
         }
 
