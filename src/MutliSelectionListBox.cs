@@ -26,6 +26,7 @@ namespace QueryBuilder
 
 		protected override void OnSelectedIndexChanged(EventArgs e)
 		{
+            base.OnSelectedIndexChanged(e);
             // Repaints the list so the highlight moves from the old selected row to the new one.
             Invalidate();
         }
@@ -88,6 +89,7 @@ namespace QueryBuilder
 				string	text	= GetItemText(Items[ea.Index]);
 				ea.Graphics.DrawString(text, ea.Font, solidBrush, xPos,rcSelect.Top);
 			}
+			solidBrush.Dispose();
 		}
 
 

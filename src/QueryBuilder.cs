@@ -101,6 +101,7 @@ namespace QueryBuilder
 	
 				// An empty name reads the key's default value.
 				string language = (string)key.GetValue("");
+				key.Close();
 
 				// Only these four language codes choose a fixed culture; any other code uses the
 				// thread's current culture.

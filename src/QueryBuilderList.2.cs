@@ -237,6 +237,7 @@ namespace QueryBuilder
 
         protected override void OnVisibleChanged(EventArgs e)
         {
+            base.OnVisibleChanged(e);
             if (Visible)
             {
                 _ignoreEvents = true; // fix for the case where the combo box showed the control when being visible
@@ -288,9 +289,10 @@ namespace QueryBuilder
 
                 if (currentNode.IsNotNode())
                 {
-                    // A Not's former child now sits at the old index. When a row is still there,
-                    // the row now selected and its descendants are outdented one level.
-                    if (selectedIndex < Items.Count)
+                    // A Not's former child now sits at the old index. When a row deeper than the
+                    // Not is there, that row, now selected, and its descendants are outdented one
+                    // level.
+                    if (selectedIndex < Items.Count - 1 && GetSelectedNode().Depth > currentNode.Depth)
                     {
                         GetSelectedNode().Depth--;
                         // now reduce indent of all children
@@ -335,12 +337,12 @@ namespace QueryBuilder
         private void FixScreen(Control c)
         {
             // Debounces resizes. Each resize starts a delegate call on a worker thread that waits
-            // 100 ms, and only the call that brings the counter back to 0 refreshes the parent, so
-            // a burst of resizes ends in one refresh.
-            callCount++;
+            // 100 ms, and only the call that brings the counter back to 0 refreshes the parent, on
+            // the UI thread, so a burst of resizes ends in one refresh.
+            System.Threading.Interlocked.Increment(ref callCount);
             System.Threading.Thread.Sleep(100);
-            callCount--;
-            if (callCount == 0) c.Parent.Refresh();
+            if (System.Threading.Interlocked.Decrement(ref callCount) == 0)
+                c.BeginInvoke(new MethodInvoker(delegate { c.Parent.Refresh(); }));
         }
 
         private void AfterFixScreen(IAsyncResult result)
@@ -480,6 +482,7 @@ namespace QueryBuilder
                 fontBrush,
                 new PointF(e.Bounds.X + indent, e.Bounds.Y + 5),
                 CRITERIA_STRING_FORMAT);
+            fontBrush.Dispose();
         }
 
         private void DrawBackground(DrawItemEventArgs e)
@@ -587,7 +590,7 @@ namespace QueryBuilder
                     lineWidth += operatorWidth;
                 }
 
-                Pen redLine = new Pen(new SolidBrush(Color.Red));
+                Pen redLine = new Pen(Color.Red);
                 redLine.DashStyle = DashStyle.Dash;
 
                 e.Graphics.DrawLine(
@@ -598,6 +601,7 @@ namespace QueryBuilder
                     new PointF(
                         e.Bounds.Left + 2 + indent + lineWidth,
                         e.Bounds.Bottom - 4));
+                redLine.Dispose();
             }
         }
         #endregion Drawing methods
@@ -839,7 +843,9 @@ namespace QueryBuilder
                 _valueComboBox.Width = maxWidth;
                 g.Dispose();
 
+                _ignoreEvents = true;
                 _valueComboBox.Text = (node.Value == null) ? "" : (String)node.Value;
+                _ignoreEvents = false;
                 _valueComboBox.Show();
             }
 
@@ -911,7 +917,9 @@ namespace QueryBuilder
                     // format.
                     DateTime newDate = new DateTime(
                         previousSavedDate.Year, previousSavedDate.Month, previousSavedDate.Day);
+                    _ignoreEvents = true;
                     _dateTimePicker.Value = newDate;
+                    _ignoreEvents = false;
                 }
 
                 _dateTimePicker.Show();
@@ -1120,10 +1128,9 @@ namespace QueryBuilder
         // Used in genius navigation
         public void AddLeafRow(string fieldName, string oprator, Object value, int depth)
         {
-            // FindString matches the first item whose text begins with fieldName, ignoring case,
-            // so a name that is a prefix of an earlier-sorted one picks that one. With no match it
-            // returns -1, and the index lookup throws.
-            int fieldIndex = _fieldNameComboBox.FindString(fieldName);
+            // FindStringExact matches the first item whose whole text is fieldName, ignoring case.
+            // With no match it returns -1, and the index lookup throws.
+            int fieldIndex = _fieldNameComboBox.FindStringExact(fieldName);
             CriteriaSpec spec = (CriteriaSpec)_fieldNameComboBox.Items[fieldIndex];
             // The depth is stored as given and not checked against the rows above.
             Node node = new Node(spec, depth);
@@ -1136,7 +1143,7 @@ namespace QueryBuilder
         internal int AddMSListRow(string fieldName, string oprator, int depth)
         {
 
-            int fieldIndex = _fieldNameComboBox.FindString(fieldName);
+            int fieldIndex = _fieldNameComboBox.FindStringExact(fieldName);
             CriteriaSpec spec = (CriteriaSpec)_fieldNameComboBox.Items[fieldIndex];
             Node node = new Node(spec, depth);
             node.Operator = oprator;
@@ -1168,7 +1175,7 @@ namespace QueryBuilder
         // Used in genius navigation
         public void AddDateRow(string fieldName, string oprator, int value, int depth)
         {
-            int fieldIndex = _fieldNameComboBox.FindString(fieldName);
+            int fieldIndex = _fieldNameComboBox.FindStringExact(fieldName);
             CriteriaSpec spec = (CriteriaSpec)_fieldNameComboBox.Items[fieldIndex];
             // value is seconds after 1970-01-01 00:00, then shifted by the local UTC offset at
             // that moment. Example: 86400 gives 1970-01-02 00:00, and with a +02:00 offset the
@@ -1190,7 +1197,7 @@ namespace QueryBuilder
 
         public void AddTraceRow(string fieldName, int depth)
         {
-            int fieldIndex = _fieldNameComboBox.FindString(fieldName);
+            int fieldIndex = _fieldNameComboBox.FindStringExact(fieldName);
             CriteriaSpec spec = (CriteriaSpec)_fieldNameComboBox.Items[fieldIndex];
             Node node = new Node(spec, depth);
             Items.Insert(GetPlaceholderIndex(), node);
@@ -1587,16 +1594,16 @@ namespace QueryBuilder
 
             this._ignoreEvents = true;
 
-            // Depth follows the row above. It is one deeper after an And or Or, and one shallower
-            // when the row two above is a Not, whose only child is the row above. Otherwise it is
-            // the same. Example: Not(1), A(2) gives the new row 1.
+            // Depth follows the row above. It is one deeper after an And, Or or Not, and one
+            // shallower when the row two above is a Not, whose only child is the row above.
+            // Otherwise it is the same. Example: Not(1), A(2) gives the new row 1.
             int depth = 0;
             if (this.SelectedIndex > 0)
             {
                 Node prevNode = (Node)Items[this.SelectedIndex - 1];
-                if (IsPreviousNodeAndOr(this.SelectedIndex))
+                if (IsPreviousNodeAndOr(this.SelectedIndex) || prevNode.IsNotNode())
                 {
-                    // If the previous criteria is an and/or, this should have greater indent
+                    // If the previous criteria is an and/or/not, this should have greater indent
                     depth = prevNode.Depth + 1;
                 }
                 else if (IsPreviousNodeChildOfNot(this.SelectedIndex))

@@ -111,7 +111,6 @@ namespace QueryBuilder
                 if (item != null && _itemColorTable.Contains(item))
                 {
                     System.Drawing.Color color = (System.Drawing.Color)_itemColorTable[item];
-                    // A new brush is created for every draw and is never disposed.
                     sb = new SolidBrush(color);
                 }
 
@@ -122,6 +121,7 @@ namespace QueryBuilder
                 // text.
                 string combBoxText = this.GetItemText(this.Items[ea.Index]);
                 ea.Graphics.DrawString(combBoxText, ea.Font, sb, left, rect.Top);
+                sb.Dispose();
             }
 
             base.OnDrawItem(ea);

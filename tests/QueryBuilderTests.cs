@@ -241,6 +241,16 @@ namespace QueryBuilder.Tests
             Assert.Equal(30, _queryBuilder.GetCheckedID(8, 0));
             Assert.Equal(10, _queryBuilder.GetCheckedID(8, 1));
 
+            // A resize refreshes the control after a pause, on the thread that shows it.
+            Show();
+            int refreshThread = 0;
+            _queryBuilder.Invalidated += delegate { refreshThread = Thread.CurrentThread.ManagedThreadId; };
+            _form.Width += 50;
+            Pump();
+            Pump();
+            Pump();
+            Assert.Equal(Thread.CurrentThread.ManagedThreadId, refreshThread);
+
             _queryBuilder.Clear();
             Assert.Equal(0, _queryBuilder.GetRowCount());
         }
@@ -290,6 +300,15 @@ namespace QueryBuilder.Tests
             Assert.True(FieldComboBox.Visible);
             Assert.True(OperatorComboBox.Visible);
             Assert.True(Editor<DateTimePicker>().Visible);
+
+            // A field picked for a new row under a Not keeps the row as the Not's child.
+            _queryBuilder.Clear();
+            _queryBuilder.AddNotRow(0);
+            Select(1);
+            Assert.Equal("0:Not 1:Due", Rows());
+            FieldComboBox.SelectedIndex = FieldComboBox.FindStringExact("Title");
+            Pump();
+            Assert.Equal("0:Not 1:Title", Rows());
         }
 
         [Fact]
@@ -336,6 +355,10 @@ namespace QueryBuilder.Tests
             MutliSelectionListBox checkList = Editor<MutliSelectionListBox>();
             Assert.True(checkList.Visible);
             Assert.Equal(new[] { 1 }, checkList.CheckedIndices.Cast<int>());
+            bool selectionChanged = false;
+            checkList.SelectedIndexChanged += delegate { selectionChanged = true; };
+            checkList.SelectedIndex = 0;
+            Assert.True(selectionChanged);
 
             FieldComboBox.SelectedIndex = FieldComboBox.FindStringExact("Title");
             Pump();
@@ -437,6 +460,13 @@ namespace QueryBuilder.Tests
             Select(2);
             _queryBuilder.DeleteButton.PerformClick();
             Assert.Equal("0:And 1:Title 1:Title 1:Title", Rows());
+
+            // A Not with no child leaves the rows around it as they were.
+            _queryBuilder.Clear();
+            Load("And:0 a:1 Not:1");
+            Select(2);
+            _queryBuilder.DeleteButton.PerformClick();
+            Assert.Equal("0:And 1:Title", Rows());
         }
 
         [Fact]
