@@ -276,7 +276,7 @@ namespace QueryBuilder
             }
         }
 
-        internal ToolStripButton DereaseIndentButton
+        internal ToolStripButton DecreaseIndentButton
         {
             get
             {

@@ -172,8 +172,8 @@ namespace QueryBuilder
             _queryBuilder.DeleteButton.Click +=
                 new EventHandler(DeleteButton_Click);
 
-            _queryBuilder.DereaseIndentButton.Click +=
-                new EventHandler(DereaseIndentButton_Click);
+            _queryBuilder.DecreaseIndentButton.Click +=
+                new EventHandler(DecreaseIndentButton_Click);
 
             _queryBuilder.MoveRowDownButton.Click +=
                 new EventHandler(MoveRowDownButton_Click);
@@ -1020,7 +1020,7 @@ namespace QueryBuilder
             }
             else if (e.KeyCode == Keys.Left && e.Alt)
             {
-                DereaseIndent();
+                DecreaseIndent();
                 return;
             }
             else if (e.KeyCode == Keys.Right && e.Alt)
@@ -1251,7 +1251,7 @@ namespace QueryBuilder
             _queryBuilder.MoveRowUpButton.Enabled = CanMoveSelectedRowUp();
             _queryBuilder.MoveRowDownButton.Enabled = CanMoveSelectedRowDown();
             _queryBuilder.IncreaseIndentButton.Enabled = CanIncreaseSelectedRowIndent();
-            _queryBuilder.DereaseIndentButton.Enabled = CanDecreaseSelectedRowIndent();
+            _queryBuilder.DecreaseIndentButton.Enabled = CanDecreaseSelectedRowIndent();
         }
         #endregion
 
@@ -1658,12 +1658,12 @@ namespace QueryBuilder
                 (Node)this.Items[this.SelectedIndex] : null;
         }
 
-        private void DereaseIndentButton_Click(object sender, EventArgs e)
+        private void DecreaseIndentButton_Click(object sender, EventArgs e)
         {
-            DereaseIndent();
+            DecreaseIndent();
         }
 
-        private void DereaseIndent()
+        private void DecreaseIndent()
         {
             if (!CanDecreaseSelectedRowIndent())
                 return;

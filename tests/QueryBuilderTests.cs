@@ -397,17 +397,17 @@ namespace QueryBuilder.Tests
 
             Select(2);
             Assert.False(_queryBuilder.IncreaseIndentButton.Enabled);
-            Assert.False(_queryBuilder.DereaseIndentButton.Enabled);
+            Assert.False(_queryBuilder.DecreaseIndentButton.Enabled);
 
             Select(4);
             Assert.True(_queryBuilder.IncreaseIndentButton.Enabled);
             _queryBuilder.IncreaseIndentButton.PerformClick();
             Assert.Equal("0:And 1:Title 1:Title 1:Or 2:Title", Rows());
             Assert.False(_queryBuilder.IncreaseIndentButton.Enabled);
-            Assert.True(_queryBuilder.DereaseIndentButton.Enabled);
-            _queryBuilder.DereaseIndentButton.PerformClick();
+            Assert.True(_queryBuilder.DecreaseIndentButton.Enabled);
+            _queryBuilder.DecreaseIndentButton.PerformClick();
             Assert.Equal("0:And 1:Title 1:Title 1:Or 1:Title", Rows());
-            Assert.False(_queryBuilder.DereaseIndentButton.Enabled);
+            Assert.False(_queryBuilder.DecreaseIndentButton.Enabled);
         }
 
         [Fact]
