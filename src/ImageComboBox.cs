@@ -12,7 +12,7 @@ namespace QueryBuilder
         /// <summary>
         /// Unused field; separator items are found by type instead.
         /// </summary>
-        private List<int> seperators = new List<int>();
+        private List<int> separators = new List<int>();
         /// <summary>
         /// The table is keyed by item equality, so items that compare equal share one color.
         /// </summary>
@@ -119,8 +119,8 @@ namespace QueryBuilder
 
                 // GetItemText follows DisplayMember, so the drawn text matches the combo box's own
                 // text.
-                string combBoxText = this.GetItemText(this.Items[ea.Index]);
-                ea.Graphics.DrawString(combBoxText, ea.Font, sb, left, rect.Top);
+                string comboBoxText = this.GetItemText(this.Items[ea.Index]);
+                ea.Graphics.DrawString(comboBoxText, ea.Font, sb, left, rect.Top);
                 sb.Dispose();
             }
 

@@ -330,8 +330,8 @@ namespace QueryBuilder
 
         private void startScreenFixer()
         {
-            ScreenFixer defa = FixScreen;
-            defa.BeginInvoke(this, new AsyncCallback(AfterFixScreen), this);
+            ScreenFixer screenFixer = FixScreen;
+            screenFixer.BeginInvoke(this, new AsyncCallback(AfterFixScreen), this);
         }
 
         private void FixScreen(Control c)
@@ -1080,7 +1080,7 @@ namespace QueryBuilder
             // if the first criteria is a not or the first criteria is a leaf
             // and we already have 1 criteria, add an and node
             Node firstNode = (Node)Items[0];
-            Node firstOrSecondNode = (Node)Items[1];
+            Node secondNode = (Node)Items[1];
             // && binds tighter than ||. A leading Not with three or more real rows, or a leading
             // leaf with a second row, gets wrapped in a new root And taken from the field combo's
             // item 0. Example: A(0), B(0), placeholder becomes And(0), A(1), B(1), placeholder.
@@ -1105,11 +1105,11 @@ namespace QueryBuilder
                 firstNode.Depth = 1;
                 if (firstNode.IsNotNode())
                 {
-                    firstOrSecondNode.Depth = 2;
+                    secondNode.Depth = 2;
                 }
                 else
                 {
-                    firstOrSecondNode.Depth = 1;
+                    secondNode.Depth = 1;
                 }
             }
             this.Invalidate();
