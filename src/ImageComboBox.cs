@@ -88,9 +88,8 @@ namespace QueryBuilder
             {
                 // Draw a line if the item in the list is a separator
                 int y = rect.Top + rect.Height / 2;
-                int y1 = y;
 
-                ea.Graphics.DrawLine(SEPARATOR_PEN, rect.Left, y, rect.Right, y1);
+                ea.Graphics.DrawLine(SEPARATOR_PEN, rect.Left, y, rect.Right, y);
             }
             else
             {

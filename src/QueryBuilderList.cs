@@ -984,8 +984,6 @@ namespace QueryBuilder
                 // the code calls OnSelectedValueChanged from a lot of places to check if the row is valid
                 if (_previousSelectedIndex > 0)
                 {
-                    this._ignoreEvents = true;
-                    this._ignoreEvents = false;
                     this.Invalidate();
                 }
             }
